@@ -4,7 +4,7 @@ FORMS = -r:System.Windows.Forms.dll -r:System.Drawing.dll
 NUNIT = /usr/lib/cli/nunit.framework-2.6.3/nunit.framework.dll
 SOURCES = $(wildcard src/CoreLUCA/*.cs src/LUCA/*.cs)
 
-all: bin/CoreLUCA.dll
+all: bin/CoreLUCA.dll bin/libluca.so
 
 bin/CoreLUCA.VportCtrl.resources: src/CoreLUCA/VportCtrl.resx src/CoreLUCA/luca.ico
 	mkdir -p bin
@@ -13,6 +13,10 @@ bin/CoreLUCA.VportCtrl.resources: src/CoreLUCA/VportCtrl.resx src/CoreLUCA/luca.
 bin/CoreLUCA.dll: $(SOURCES) bin/CoreLUCA.VportCtrl.resources src/CoreLUCA/luca.ico
 	$(MCS) -target:library -out:$@ $(FORMS) -resource:bin/CoreLUCA.VportCtrl.resources \
 		-resource:src/CoreLUCA/luca.ico,CoreLUCA.luca.ico $(SOURCES)
+
+bin/libluca.so: stubs/luca/luca.c
+	mkdir -p bin
+	gcc -shared -fPIC -pthread -O2 -Wall -o $@ $<
 
 bin/CoreLUCA.Tests.dll: $(wildcard tests/*.cs) bin/CoreLUCA.dll
 	$(MCS) -target:library -out:$@ $(FORMS) -r:bin/CoreLUCA.dll -r:$(NUNIT) $(wildcard tests/*.cs)
