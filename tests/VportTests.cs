@@ -212,5 +212,27 @@ namespace CoreLUCA.Tests
 			Write(client, "still");
 			Assert.AreEqual("still", Read(server));
 		}
+
+		[Test]
+		public void ControlReRaisesTheEventsAsItself()
+		{
+			VportCtrl ctrl = new VportCtrl();
+			object connected = null, readable = null;
+			ctrl.OnCONNECT += delegate(Object sender, EventArgs e) { connected = sender; };
+			ctrl.OnCANREAD += delegate(Object sender, EventArgs e) { readable = sender; };
+			int free = FreePort();
+			Assert.Greater(ctrl.Vopen("TCP::" + free), 0);
+			Vport peer = new Vport();
+			peer.Vopen("TCP:localhost:" + free);
+			Assert.IsTrue(Within(() => connected == ctrl));
+			Write(peer, "to the control");
+			Assert.IsTrue(Within(() => readable == ctrl));
+			byte[] data = new byte[256];
+			Assert.AreEqual(14, ctrl.Vread(ref data, data.Length));
+			Assert.AreEqual("to the control", Encoding.ASCII.GetString(data, 0, 14));
+			peer.Vclose();
+			ctrl.Vclose();
+			ctrl.Dispose();
+		}
 	}
 }
