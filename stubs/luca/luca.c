@@ -168,11 +168,19 @@ static struct port *newport(int fd, int lfd)
 	return NULL;
 }
 
+static int outq(struct port *p)
+{
+	int q = 0;
+	if(p->fd >= 0)
+		ioctl(p->fd, TIOCOUTQ, &q);
+	return q;
+}
+
 /* One look at a port that carries a link: takes a waiting peer, notices data and trouble. */
 static void look(struct port *p)
 {
 	struct pollfd f = { p->lfd >= 0 ? p->lfd : p->fd, POLLIN | POLLPRI | POLLRDHUP, 0 };
-	int n = 0, q = 0;
+	int n = 0;
 	if(p->lfd >= 0)
 	{
 		if(poll(&f, 1, 0) > 0 && (p->fd = accept(p->lfd, NULL, NULL)) >= 0)
@@ -209,8 +217,7 @@ static void look(struct port *p)
 	}
 	if(f.revents & (POLLHUP | POLLRDHUP | POLLERR))
 		down(p);
-	ioctl(p->fd, TIOCOUTQ, &q);
-	if(p->wrote && !q)
+	if(p->wrote && !outq(p))
 	{
 		p->wrote = 0;
 		post(p, V_CANWRITE);
@@ -447,14 +454,6 @@ int luca_write(int h, const char *buf, int length)
 	return leave(done);
 }
 
-static int outq(struct port *p)
-{
-	int q = 0;
-	if(p->fd >= 0)
-		ioctl(p->fd, TIOCOUTQ, &q);
-	return q;
-}
-
 /* The settings that ctl sets and stat reads back; NULL for other codes. */
 static int *setting(struct port *p, int code)
 {
@@ -520,7 +519,6 @@ int luca_ctl(int h, int code, int arg)
 	struct port *p = enter(h, 0, &r);
 	if(!p)
 		return leave(r);
-	long long end = now() + p->wtimeout;
 	if((s = setting(p, code)))
 		*s = arg;
 	else if(code == V_RFLUSH)
@@ -531,6 +529,7 @@ int luca_ctl(int h, int code, int arg)
 	}
 	else if(code == V_WFLUSH || code == V_DRAIN)
 	{
+		long long end = now() + p->wtimeout;
 		while(outq(p) > 0)
 		{
 			if(now() >= end)
