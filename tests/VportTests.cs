@@ -230,9 +230,9 @@ namespace CoreLUCA.Tests
 			byte[] data = new byte[256];
 			Assert.AreEqual(14, ctrl.Vread(ref data, data.Length));
 			Assert.AreEqual("to the control", Encoding.ASCII.GetString(data, 0, 14));
-			peer.Vclose();
-			ctrl.Vclose();
 			ctrl.Dispose();
+			Assert.IsTrue(Within(() => peer.Vread(data, 1) == -21006));
+			peer.Vclose();
 		}
 	}
 }

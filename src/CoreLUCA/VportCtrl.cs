@@ -108,8 +108,8 @@ namespace CoreLUCA
 
 			if( disposing )
 			{
-				// The Vport itself is not closed here; an open link is closed only by Vclose or by
-				// its finalizer.
+				// An open link is closed with the control.
+				port.Vclose();
 				if(license != null) 
 				{
 					license.Dispose();
