@@ -14,9 +14,10 @@ bin/CoreLUCA.dll: $(SOURCES) bin/CoreLUCA.VportCtrl.resources src/CoreLUCA/luca.
 	$(MCS) -target:library -out:$@ $(FORMS) -resource:bin/CoreLUCA.VportCtrl.resources \
 		-resource:src/CoreLUCA/luca.ico,CoreLUCA.luca.ico $(SOURCES)
 
+# Built not to be unloaded: its watcher thread runs in it until the process ends.
 bin/libluca.so: stubs/luca/luca.c
 	mkdir -p bin
-	gcc -shared -fPIC -pthread -O2 -Wall -o $@ $<
+	gcc -shared -fPIC -pthread -O2 -Wall -Wl,-z,nodelete -o $@ $<
 
 bin/LucaExample.exe: $(wildcard example/*.cs) bin/CoreLUCA.dll
 	$(MCS) -target:winexe -out:$@ $(FORMS) -r:bin/CoreLUCA.dll $(wildcard example/*.cs)
